@@ -130,7 +130,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
 
             return await Task.Run(() =>
             {
-                Logger.Log(LoggingLevel.Info, "Connection status: " + connectionStatus.ToString());
+                Logger.Log(LoggingLevel.Information, "Connection status: " + connectionStatus.ToString());
                 return connectionStatus;
             });
         }
@@ -214,7 +214,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
         {
             Logger.Log(LoggingLevel.Debug, "EAM.GetPropertiesAsync");
 
-            var getPropertiesRequest = new BaseRequest()
+            var getPropertiesRequest = new JsonRequest.BaseRequest()
             {
                 message_type = InitialMessages.GetProperties,
                 version = Constants.Version
@@ -284,13 +284,13 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
             };
 
             string unserialized = JsonConvert.SerializeObject(transactionRequest);
-            Logger.Log(LoggingLevel.Info, "Raw request: " + unserialized);
+            Logger.Log(LoggingLevel.Information, "Raw request: " + unserialized);
 
             // Unlike GetPropertiesAsync, failures are not translated here. The reply is only
             // logged, never parsed.
             string data = await Dal.ProcessTransactionAsync(settingsService, unserialized, IsLastMessageAndHandleEvents);
 
-            Logger.Log(LoggingLevel.Info, "Raw response: " + data);
+            Logger.Log(LoggingLevel.Information, "Raw response: " + data);
         }
 
         /// <summary>

@@ -11,12 +11,12 @@ namespace MelveDex.Engine.Plugin.Payex
         /// </summary>
         internal static ISettingsService CreateSettings(ISettingsService settingsService)
         {
-            settingsService.AddSetting(new Setting(SettingType.ReceiptLanguageCodeWidth,
+            settingsService.AddSetting(new Setting(SettingType.EFT_PayEx_ReceiptSize,
                                   "Number of characters in the receipt line", 40,
                                   DataType.Integer,
                                   ValidateReceiptLineWidth));
 
-            settingsService.AddSetting(new Setting(SettingType.ReceiptFieldUser,
+            settingsService.AddSetting(new Setting(SettingType.EFT_PayEx_CustomerReceiptType,
                                   "User name displayed on receipt", "Draderex",
                                   DataType.String,
                                   ValidateUserFieldOnReceipt));

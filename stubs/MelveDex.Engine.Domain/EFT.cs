@@ -71,7 +71,7 @@ namespace MelveDex.Engine.Domain.EFT
         public decimal TipAmount { get; set; }
         public decimal SurchargeAmount { get; set; }
         public decimal TaxAmount { get; set; }
-        public CurrencyCode CurrencyCode { get; set; }
+        public CurrencyCode CurrencyCode { get; set; } = CurrencyCode.XXX;
     }
 
     public class BaseRequest

@@ -776,7 +776,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
         }
 
         /// <summary>
-        /// A transaction type reported as cashback has no case here and yields Unknown.
+        /// A purchase with cashback is reported as cashback and yields Purchase.
         /// </summary>
         private TransactionType GetTransactionType(string transactionType)
         {
@@ -785,6 +785,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
             switch (transactionType)
             {
                 case "purchase": return TransactionType.Purchase;
+                case "cashback": return TransactionType.Purchase;
                 case "reversal": return TransactionType.Void;
                 case "refund": return TransactionType.Refund;
                 default: return TransactionType.Unknown;

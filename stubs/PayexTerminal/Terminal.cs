@@ -219,14 +219,15 @@ namespace PayexTerminal
         {
             long total = Amount(result, "amount_authorized"), cash = Amount(result, "amount_other");
             long tip = Amount(result, "tip_amount"), surcharge = Amount(result, "amount_surcharge");
+            DateTime now = DateTime.Now;
             JsonObject receipt = new JsonObject
             {
                 ["agreement_name"] = "Stand-in store",
                 ["agreement_number"] = "1000001",
                 ["merchant_id"] = "1000001",
                 ["terminal_id"] = "T-" + Port,
-                ["transaction_date"] = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                ["transaction_time"] = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture),
+                ["transaction_date"] = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ["transaction_time"] = now.ToString("HH:mm", CultureInfo.InvariantCulture),
                 ["currency_text"] = currency,
                 ["base_amount_receipt"] = Money(total - cash - tip - surcharge),
                 ["total_amount_receipt"] = Money(total),

@@ -95,13 +95,13 @@ namespace MelveDex.Engine.Plugin.Payex.Tests
             public Task<bool> SendInTransactionMessage(string message) => Task.FromResult(false);
         }
 
-        static Task<TransactionResponse> Purchase(List<string> progress, params string[] transactionMessages)
+        static async Task<TransactionResponse> Purchase(List<string> progress, params string[] transactionMessages)
         {
             var eaManagement = new PayexEAManagement(new ScriptedDal(transactionMessages), new SettingsService());
             var eft = eaManagement.GetEFT();
             eft.ProgressUpdate += progress.Add;
-            eaManagement.InitAsync().Wait();
-            return eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = new AmountBreakdown { TotalAmount = 10, CurrencyCode = CurrencyCode.SEK } });
+            await eaManagement.InitAsync();
+            return await eft.PurchaseAsync(new PurchaseRequest { AmountBreakdown = new AmountBreakdown { TotalAmount = 10, CurrencyCode = CurrencyCode.SEK } });
         }
 
         static string Ok(string status, string idMethod, string accountOption) =>

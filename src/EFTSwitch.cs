@@ -219,7 +219,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
                 string rawResponse = await ProcessTransaction(req);
 
                 TransactionResponse response = ProcessVoidResponse(rawResponse, voidRequest.TransactionId, terminalCurrency);
-                if (response.AmountBreakdown.CurrencyCode == CurrencyCode.XXX)
+                if (response.AmountBreakdown.CurrencyCode == CurrencyCode.XXX && voidRequest.AmountBreakdown != null)
                 {
                     response.AmountBreakdown.CurrencyCode = voidRequest.AmountBreakdown.CurrencyCode;
                 }
@@ -532,14 +532,15 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
         /// The reversal request names no transaction, so a void goes ahead only when the request's
         /// EFTTransactionId equals the retrieval reference number of the terminal's last
         /// transaction. A non-zero total that differs from the last transaction's total throws,
-        /// because only full reversals are possible. A null or zero total skips that amount check.
+        /// because only full reversals are possible. A null or zero total, or a last
+        /// transaction with no amounts, skips that amount check.
         /// This lookup also contacts the terminal.
         /// </summary>
         private async Task<bool> CanVoidTransactionAsync(VoidRequest request)
         {
             Logger.Log(LoggingLevel.Debug, "EFT.CanVoidTransactionAsync");
             TransactionResponse lastTransaction = await GetTransactionAsync("");
-            if (request.AmountBreakdown != null && request.AmountBreakdown.TotalAmount != 0 && lastTransaction.AmountBreakdown.TotalAmount != request.AmountBreakdown.TotalAmount)
+            if (request.AmountBreakdown != null && request.AmountBreakdown.TotalAmount != 0 && lastTransaction.AmountBreakdown != null && lastTransaction.AmountBreakdown.TotalAmount != request.AmountBreakdown.TotalAmount)
             {
                 Logger.Log(LoggingLevel.Error, "Amount does not match the last transaction, PayEx can't do a partial void. AmountBreakdown.TotalAmount");
                 // VoidAsync turns this ArgumentException into an EFTException with GenericError.

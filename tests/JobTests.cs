@@ -112,6 +112,10 @@ namespace MelveDex.Engine.Plugin.Payex.Tests
 
             Assert.Equal((AuthorizationStatus.Reversed, TransactionType.Void, 20m), (response.AuthorizationStatus, response.TransactionType, response.AmountBreakdown.TotalAmount));
             Assert.NotEqual(refund.EFTTransactionId, response.EFTTransactionId);
+
+            // Without amounts, and the terminal's refusal carries no currency.
+            var again = await eft.VoidAsync(new VoidRequest { EFTTransactionId = response.EFTTransactionId });
+            Assert.Equal((AuthorizationStatus.DeclinedByHost, "NO TRANSACTION TO REVERSE"), (again.AuthorizationStatus, again.EftMessage));
         }
 
         [Fact]

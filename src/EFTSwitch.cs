@@ -334,7 +334,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
 
                 JsonRequest.BaseRequest data = new JsonRequest.BaseRequest
                 {
-                    version = 1,
+                    version = JsonRequest.Constants.Version,
                     message_type = "cancel"
                 };
 
@@ -560,7 +560,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
 
             MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.TransactionRequest data = new MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.TransactionRequest
             {
-                version = 1,
+                version = JsonRequest.Constants.Version,
                 message_type = "init_transaction",
                 data = new Dictionary<string, object>
                 {
@@ -630,7 +630,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
 
             MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.TransactionRequest data = new MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.TransactionRequest
             {
-                version = 1,
+                version = JsonRequest.Constants.Version,
                 message_type = "init_transaction",
                 data = new Dictionary<string, object>
                 {
@@ -647,7 +647,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
 
             MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.BaseRequest data = new MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.BaseRequest
             {
-                version = 1,
+                version = JsonRequest.Constants.Version,
                 message_type = "get_last_transaction"
             };
 
@@ -803,7 +803,7 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
             MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.BaseRequest data = new MelveDex.Engine.Plugin.Payex.Switch.JsonRequest.BaseRequest
             {
                 message_type = "get_properties",
-                version = 1
+                version = JsonRequest.Constants.Version
             };
 
             string response = await this.ProcessTransaction(JsonConvert.SerializeObject(data));

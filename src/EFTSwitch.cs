@@ -1109,11 +1109,9 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
         private ReceiptLine CreateStringWithTextAlignedToLeftAndRightEdge(string left, string right)
         {
             int strLengthLeft = left.Length;
-            int strLengthRight = right.Length;
             int receiptSize = eaManagement.settingsService.GetValueInt(SettingType.EFT_PayEx_ReceiptSize);
             int spacing = receiptSize - strLengthLeft;
-            string test = right.PadLeft(spacing);
-            return new ReceiptLine { Line = left + test };
+            return new ReceiptLine { Line = left + right.PadLeft(spacing) };
         }
 
         /// <summary>

@@ -283,12 +283,12 @@ namespace MelveDex.Engine.Plugin.Payex.Switch
                 message_type = InitialMessages.TmsUpdate
             };
 
-            string unserialized = JsonConvert.SerializeObject(transactionRequest);
-            Logger.Log(LoggingLevel.Information, "Raw request: " + unserialized);
+            string requestMessage = JsonConvert.SerializeObject(transactionRequest);
+            Logger.Log(LoggingLevel.Information, "Raw request: " + requestMessage);
 
             // Unlike GetPropertiesAsync, failures are not translated here. The reply is only
             // logged, never parsed.
-            string data = await Dal.ProcessTransactionAsync(settingsService, unserialized, IsLastMessageAndHandleEvents);
+            string data = await Dal.ProcessTransactionAsync(settingsService, requestMessage, IsLastMessageAndHandleEvents);
 
             Logger.Log(LoggingLevel.Information, "Raw response: " + data);
         }
